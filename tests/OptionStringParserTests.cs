@@ -1,5 +1,4 @@
 using System;
-using ORiN2.CAO.Provider.Utility;
 using Xunit;
 
 namespace ORiN2.CAO.Provider.Utility.Tests
