@@ -425,11 +425,6 @@ namespace ORiN2.CAO.Provider.Utility
                 return EscapeType.None;
             }
 
-            if (ESCAPE_PAIR.ContainsKey(trimmeValue[0]) && trimmeValue[trimmeValue.Length - 1] == ESCAPE_PAIR[trimmeValue[0]])
-            {
-                return EscapeType.None;
-            }
-
             bool isNeedEscape = false;
 
             List<char> escapeBracketList = new List<char>(new char[] { '(', '[', '<', '{' });
@@ -445,6 +440,11 @@ namespace ORiN2.CAO.Provider.Utility
                 else if (ch == ',' || ch == '=')
                 {
                     isNeedEscape = true;
+                }
+                // 閉じ括弧を含む括弧は使用できない
+                else if (ESCAPE_PAIR.ContainsValue(ch))
+                {
+                    escapeBracketList.Remove(ESCAPE_PAIR.First(pair => pair.Value == ch).Key);
                 }
             }
 

@@ -96,13 +96,15 @@ namespace ORiN2.CAO.Provider.Utility.Tests
         [InlineData("a(b[c", "K=<a(b[c>")]
         [InlineData("a(b[c<d", "K={a(b[c<d}")]
         [InlineData("a(b[c<d{e", "K=a(b[c<d{e")]
-        [InlineData("(a,b)", "K=(a,b)")]
-        public void WritingWrapsValueInFirstBracketPairItDoesNotOpen(string value, string expected)
+        [InlineData("(a,b)", "K=[(a,b)]")]
+        [InlineData("a),b", "K=[a),b]")]
+        public void WritingWrapsValueInFirstBracketPairItDoesNotUse(string value, string expected)
         {
             var parser = new OptionStringParser();
             parser["K"] = value;
 
             Assert.Equal(expected, parser.ToString());
+            Assert.Equal(value, new OptionStringParser(expected)["K"]);
         }
     }
 }
