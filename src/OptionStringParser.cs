@@ -419,8 +419,8 @@ namespace ORiN2.CAO.Provider.Utility
         /// <returns>文字列を括るべき括弧の種類が返ります。括弧で括る必要がない場合は None を返します。</returns>
         private EscapeType GetEscapeType(string val)
         {
-            string trimmeValue = (val ?? string.Empty).Trim();
-            if (string.IsNullOrEmpty(trimmeValue))
+            string trimmedValue = (val ?? string.Empty).Trim();
+            if (string.IsNullOrEmpty(trimmedValue))
             {
                 return EscapeType.None;
             }
@@ -430,7 +430,7 @@ namespace ORiN2.CAO.Provider.Utility
             List<char> escapeBracketList = new List<char>(new char[] { '(', '[', '<', '{' });
 
             // 括弧文字があるかどうか調べます
-            foreach (char ch in trimmeValue)
+            foreach (char ch in trimmedValue)
             {
                 if (escapeBracketList.IndexOf(ch) >= 0)
                 {
