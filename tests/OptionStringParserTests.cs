@@ -4,7 +4,7 @@ using Xunit;
 namespace ORiN2.CAO.Provider.Utility.Tests
 {
     /// <summary>
-    /// Tests of <see cref="OptionStringParser"/>: one for each job, then the rules they rest on.
+    /// Tests of <see cref="OptionStringParser"/>: parsing, reading, editing and writing options, then the rules they rest on.
     /// </summary>
     public class OptionStringParserTests
     {
